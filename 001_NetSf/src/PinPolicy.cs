@@ -177,7 +177,7 @@ namespace Net.Sf
                                         PIN_CHANGE_PERIOD_CFG_NAME,
                                         PinChangePeriod,
                                         PIN_CHANGED_DATE_CFG_NAME,
-                                        pinChangedDate.ToString(ISO_DATE_STRING_FORMAT));
+                                        pinChangedDate.ToString(ISO_DATE_STRING_FORMAT, CultureInfo.InvariantCulture));
 
       Value.Value = encodeDataValue(value);
     }

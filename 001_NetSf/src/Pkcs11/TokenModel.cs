@@ -1,0 +1,9 @@
+namespace Net.Sf.Pkcs11
+{
+    public enum TokenModel
+    {
+        Gost,
+        Angara,
+        Default
+    }
+}
