@@ -24,12 +24,24 @@ namespace Security.Tests
             return g.GenerateKeyPair();
         }
 
-        public static X509Certificate Issue(AsymmetricKeyParameter publicKey, string cn, DateTime notAfter)
+        /// A CRL of the test CA that revokes the given serial numbers.
+        public static byte[] Crl(params BigInteger[] revoked)
         {
-            return Issue(SubjectPublicKeyInfoFactory.CreateSubjectPublicKeyInfo(publicKey), cn, notAfter);
+            var g = new X509V2CrlGenerator();
+            g.SetIssuerDN(new X509Name("CN=Test CA"));
+            g.SetThisUpdate(DateTime.UtcNow.AddDays(-1));
+            g.SetNextUpdate(DateTime.UtcNow.AddDays(10));
+            foreach (var serial in revoked)
+                g.AddCrlEntry(serial, DateTime.UtcNow.AddDays(-1), CrlReason.KeyCompromise);
+            return g.Generate(new Asn1SignatureFactory("SHA256WITHRSA", issuer.Private)).GetEncoded();
         }
 
-        public static X509Certificate Issue(SubjectPublicKeyInfo publicKey, string cn, DateTime notAfter)
+        public static X509Certificate Issue(AsymmetricKeyParameter publicKey, string cn, DateTime notAfter, X509Extensions extensions = null)
+        {
+            return Issue(SubjectPublicKeyInfoFactory.CreateSubjectPublicKeyInfo(publicKey), cn, notAfter, extensions);
+        }
+
+        public static X509Certificate Issue(SubjectPublicKeyInfo publicKey, string cn, DateTime notAfter, X509Extensions extensions = null)
         {
             var tbs = new V3TbsCertificateGenerator();
             tbs.SetSerialNumber(new DerInteger(BigInteger.ValueOf(random.Next(1, int.MaxValue))));
@@ -38,6 +50,8 @@ namespace Security.Tests
             tbs.SetStartDate(new Time(DateTime.UtcNow.AddDays(-1)));
             tbs.SetEndDate(new Time(notAfter));
             tbs.SetSubjectPublicKeyInfo(publicKey);
+            if (extensions != null)
+                tbs.SetExtensions(extensions);
             var signer = new Asn1SignatureFactory("SHA256WITHRSA", issuer.Private);
             tbs.SetSignature((AlgorithmIdentifier)signer.AlgorithmDetails);
             var tbsCert = tbs.GenerateTbsCertificate();

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text;
 using Net.Sf.Pkcs11;
 using Xunit;
 
@@ -13,9 +14,9 @@ namespace Security.Tests
     {
         public const string SoPin = "87654321";
         public const string UserPin = "12345678";
+        static readonly string dir = Path.Combine(Path.GetTempPath(), "security-tests-" + Guid.NewGuid().ToString("N"));
         static readonly Lazy<Module> module = new Lazy<Module>(() =>
         {
-            var dir = Path.Combine(Path.GetTempPath(), "security-tests-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Path.Combine(dir, "tokens"));
             File.WriteAllText(Path.Combine(dir, "softhsm2.conf"),
                 "directories.tokendir = " + Path.Combine(dir, "tokens") + "\nobjectstore.backend = file\nlog.level = ERROR\n");
@@ -25,6 +26,13 @@ namespace Security.Tests
         });
 
         public static Module Module { get { return module.Value; } }
+
+        /// The stand-in's folder for the token's vendor state.
+        public static string StateDir(Token token)
+        {
+            var serial = Encoding.ASCII.GetString(Module.P11Module.GetTokenInfo(token.TokenId).serialNumber).Trim();
+            return Path.Combine(dir, "state", serial);
+        }
 
         /// A token that is not initialised yet.
         public static Token Blank()

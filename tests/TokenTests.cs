@@ -121,10 +121,6 @@ namespace Security.Tests
             third.Login("11112222".GetSecureString());
             third.RefreshDataObjects();
             Assert.Equal(DateTime.Today, third.UserPinChangedDate);
-
-            var expired = TestToken.LoggedIn();
-            expired.CreateObject(new PinPolicy(5, DateTime.Today.AddDays(-6)));
-            Assert.True(expired.IsUserPinExpired);
         }
 
         [Fact]

@@ -40,7 +40,9 @@ static void soft_load(void)
        dlsym on its own handle finds its own functions. */
 #define OWN(n) do { void *p = dlsym(h, #n); if (p) *(void **)&soft_list.n = p; } while (0)
     OWN(C_CreateObject); OWN(C_GenerateKeyPair); OWN(C_InitToken);
-    OWN(C_Login); OWN(C_SetPIN); OWN(C_InitPIN);
+    OWN(C_Login); OWN(C_SetPIN); OWN(C_InitPIN); OWN(C_Finalize);
+    OWN(C_OpenSession); OWN(C_CloseSession); OWN(C_CloseAllSessions);
+    OWN(C_GetAttributeValue); OWN(C_SetAttributeValue); OWN(C_DestroyObject);
 #undef OWN
     soft_ptr = &soft_list;
 }
@@ -201,6 +203,66 @@ static CK_RV counted_login(CK_SESSION_HANDLE h, CK_USER_TYPE ut, CK_UTF8CHAR_PTR
     return rv;
 }
 
+/* ---- sessions and object handles as the token keeps them ---- */
+
+/* SoftHSM2 forgets a slot's object handles (and logs out) when the slot's last session closes; the
+   token keeps the handles. So the stand-in keeps a session of its own open per slot (the keeper,
+   read-write: SoftHSM2 refuses an SO login while a read-only session exists) and counts the
+   caller's sessions: when the caller's last one closes, the keeper logs out. */
+#define MAX_SLOTS 32
+typedef struct { CK_SLOT_ID slot; CK_SESSION_HANDLE keeper; CK_ULONG open; } slot_sessions;
+static slot_sessions slots[MAX_SLOTS];
+static int nslots;
+/* Data objects made anew for a new CKA_VALUE: the caller's old handle -> the current one. */
+static struct { CK_OBJECT_HANDLE from, to; } *alias;
+static size_t nalias, calias;
+static pthread_mutex_t sess_lock = PTHREAD_MUTEX_INITIALIZER;
+
+/* The slot's entry, made when add != 0 (NULL when the table is full); call with sess_lock held. */
+static slot_sessions *find_slot(CK_SLOT_ID slot, int add)
+{
+    for (int i = 0; i < nslots; i++)
+        if (slots[i].slot == slot) return &slots[i];
+    if (!add || nslots == MAX_SLOTS) return NULL;
+    memset(&slots[nslots], 0, sizeof slots[0]);
+    slots[nslots].slot = slot;
+    return &slots[nslots++];
+}
+
+/* Closes the slot's keeper when the caller has no session there (C_InitToken wants none open). */
+static void drop_keeper(CK_FUNCTION_LIST_PTR f, CK_SLOT_ID slot)
+{
+    slot_sessions *e;
+    pthread_mutex_lock(&sess_lock);
+    if ((e = find_slot(slot, 0)) != NULL && e->keeper && !e->open) {
+        f->C_CloseSession(e->keeper);
+        e->keeper = 0;
+    }
+    pthread_mutex_unlock(&sess_lock);
+}
+
+static CK_OBJECT_HANDLE current(CK_OBJECT_HANDLE o)
+{
+    pthread_mutex_lock(&sess_lock);
+    for (size_t i = 0; i < nalias; i++)
+        if (alias[i].from == o) { o = alias[i].to; break; }
+    pthread_mutex_unlock(&sess_lock);
+    return o;
+}
+
+static void add_alias(CK_OBJECT_HANDLE from, CK_OBJECT_HANDLE to)
+{
+    pthread_mutex_lock(&sess_lock);
+    for (size_t i = 0; i < nalias; i++)
+        if (alias[i].to == from) alias[i].to = to; /* chains resolve to the newest */
+    if (nalias == calias) {
+        void *t = realloc(alias, (calias * 2 + 16) * sizeof *alias);
+        if (t) { alias = t; calias = calias * 2 + 16; }
+    }
+    if (nalias < calias) { alias[nalias].from = from; alias[nalias++].to = to; }
+    pthread_mutex_unlock(&sess_lock);
+}
+
 /* ---- overridden C_* ---- */
 
 CK_RV C_CreateObject(CK_SESSION_HANDLE h, CK_ATTRIBUTE_PTR tpl, CK_ULONG n, CK_OBJECT_HANDLE_PTR obj)
@@ -248,6 +310,7 @@ static CK_RV init_token(CK_SLOT_ID slot, CK_UTF8CHAR_PTR pin, CK_ULONG len, CK_U
     char dir[PLEN];
     CK_SESSION_HANDLE h;
     if (!label) { memset(blank, ' ', 32); label = blank; }
+    drop_keeper(f, slot);
     CK_RV rv = f->C_InitToken(slot, pin, len, label);
     if (rv != CKR_OK) return rv;
     if (prof) memcpy(p, prof, PROFILE_LEN); else default_profile(p);
@@ -264,6 +327,123 @@ static CK_RV init_token(CK_SLOT_ID slot, CK_UTF8CHAR_PTR pin, CK_ULONG len, CK_U
         f->C_Logout(h);
     }
     f->C_CloseSession(h);
+    return rv;
+}
+
+CK_RV C_Finalize(CK_VOID_PTR reserved)
+{
+    SOFT(f);
+    CK_RV rv = f->C_Finalize(reserved);
+    if (rv == CKR_OK) { /* SoftHSM2 closed every session; its handles start anew */
+        pthread_mutex_lock(&sess_lock);
+        nslots = 0;
+        nalias = 0;
+        pthread_mutex_unlock(&sess_lock);
+    }
+    return rv;
+}
+
+CK_RV C_OpenSession(CK_SLOT_ID slot, CK_FLAGS flags, CK_VOID_PTR app, CK_NOTIFY notify, CK_SESSION_HANDLE_PTR ph)
+{
+    SOFT(f);
+    slot_sessions *e;
+    CK_RV rv = f->C_OpenSession(slot, flags, app, notify, ph);
+    if (rv != CKR_OK) return rv;
+    pthread_mutex_lock(&sess_lock);
+    if ((e = find_slot(slot, 1)) != NULL) {
+        e->open++;
+        if (!e->keeper && f->C_OpenSession(slot, CKF_SERIAL_SESSION | CKF_RW_SESSION, NULL, NULL, &e->keeper) != CKR_OK)
+            e->keeper = 0;
+    }
+    pthread_mutex_unlock(&sess_lock);
+    return rv;
+}
+
+CK_RV C_CloseSession(CK_SESSION_HANDLE h)
+{
+    SOFT(f);
+    CK_SESSION_INFO si;
+    slot_sessions *e;
+    int known = f->C_GetSessionInfo(h, &si) == CKR_OK;
+    CK_RV rv = f->C_CloseSession(h);
+    if (rv == CKR_OK && known) {
+        pthread_mutex_lock(&sess_lock);
+        if ((e = find_slot(si.slotID, 0)) != NULL && e->open && !--e->open && e->keeper)
+            f->C_Logout(e->keeper); /* CKR_USER_NOT_LOGGED_IN is fine */
+        pthread_mutex_unlock(&sess_lock);
+    }
+    return rv;
+}
+
+/* SoftHSM2 closes the keeper too here (and logs out); the slot's handles don't survive this one. */
+CK_RV C_CloseAllSessions(CK_SLOT_ID slot)
+{
+    SOFT(f);
+    slot_sessions *e;
+    CK_RV rv = f->C_CloseAllSessions(slot);
+    if (rv == CKR_OK) {
+        pthread_mutex_lock(&sess_lock);
+        if ((e = find_slot(slot, 0)) != NULL) e->open = e->keeper = 0;
+        pthread_mutex_unlock(&sess_lock);
+    }
+    return rv;
+}
+
+CK_RV C_GetAttributeValue(CK_SESSION_HANDLE h, CK_OBJECT_HANDLE o, CK_ATTRIBUTE_PTR tpl, CK_ULONG n)
+{
+    SOFT(f);
+    return f->C_GetAttributeValue(h, current(o), tpl, n);
+}
+
+CK_RV C_DestroyObject(CK_SESSION_HANDLE h, CK_OBJECT_HANDLE o)
+{
+    SOFT(f);
+    return f->C_DestroyObject(h, current(o));
+}
+
+/* The token rewrites a data object's CKA_VALUE; SoftHSM2 holds it read-only. So the other attributes
+   of the template are written first, then the object is made anew with the new value and the old
+   one destroyed; the caller's handle stays an alias of the new object. */
+CK_RV C_SetAttributeValue(CK_SESSION_HANDLE h, CK_OBJECT_HANDLE o, CK_ATTRIBUTE_PTR tpl, CK_ULONG n)
+{
+    static const CK_ATTRIBUTE_TYPE copied[] = { CKA_CLASS, CKA_TOKEN, CKA_PRIVATE, CKA_MODIFIABLE, CKA_LABEL,
+                                                CKA_APPLICATION, CKA_OBJECT_ID };
+    SOFT(f);
+    CK_OBJECT_CLASS cls;
+    CK_BBOOL mod = CK_TRUE;
+    CK_ATTRIBUTE c[2] = { { CKA_CLASS, &cls, sizeof cls }, { CKA_MODIFIABLE, &mod, sizeof mod } };
+    CK_ATTRIBUTE t[8], *v = NULL, *rest;
+    CK_ULONG i, k = 0, total = 0;
+    CK_OBJECT_HANDLE nh;
+    unsigned char *buf;
+    CK_RV rv;
+    o = current(o);
+    for (i = 0; tpl && i < n; i++)
+        if (tpl[i].type == CKA_VALUE) v = &tpl[i];
+    if (!v || f->C_GetAttributeValue(h, o, c, 2) != CKR_OK || cls != CKO_DATA)
+        return f->C_SetAttributeValue(h, o, tpl, n);
+    if (!mod) return CKR_ATTRIBUTE_READ_ONLY;
+    if (!(rest = malloc(n * sizeof *rest))) return CKR_HOST_MEMORY;
+    for (i = 0; i < n; i++)
+        if (tpl[i].type != CKA_VALUE) rest[k++] = tpl[i];
+    rv = k ? f->C_SetAttributeValue(h, o, rest, k) : CKR_OK;
+    free(rest);
+    if (rv != CKR_OK) return rv;
+    for (i = 0; i < 7; i++) { t[i].type = copied[i]; t[i].pValue = NULL; t[i].ulValueLen = 0; }
+    if ((rv = f->C_GetAttributeValue(h, o, t, 7)) != CKR_OK) return rv;
+    for (i = 0; i < 7; i++) total += t[i].ulValueLen;
+    if (!(buf = malloc(total + 1))) return CKR_HOST_MEMORY;
+    for (i = 0, total = 0; i < 7; i++) { t[i].pValue = buf + total; total += t[i].ulValueLen; }
+    if ((rv = f->C_GetAttributeValue(h, o, t, 7)) == CKR_OK) {
+        for (i = k = 0; i < 7; i++)
+            if (t[i].ulValueLen) t[k++] = t[i]; /* no empty label, application, object id */
+        t[k++] = *v;
+        if ((rv = f->C_CreateObject(h, t, k, &nh)) == CKR_OK) {
+            if ((rv = f->C_DestroyObject(h, o)) == CKR_OK) add_alias(o, nh);
+            else f->C_DestroyObject(h, nh);
+        }
+    }
+    free(buf);
     return rv;
 }
 

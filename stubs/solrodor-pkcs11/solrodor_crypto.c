@@ -416,17 +416,17 @@ SOLRODOR_EXPORT CK_RV SOLRODOR_LoadP12(CK_SESSION_HANDLE s, CK_BYTE_PTR buf, CK_
     EVP_PKEY *pk = NULL;
     X509 *x = NULL;
     STACK_OF(X509) *ca = NULL;
-    CK_OBJECT_CLASS cc = CKO_CERTIFICATE, kc = CKO_PRIVATE_KEY;
+    CK_OBJECT_CLASS cc = CKO_CERTIFICATE, kc = CKO_PRIVATE_KEY, pc = CKO_PUBLIC_KEY;
     CK_CERTIFICATE_TYPE ct = CKC_X_509;
     CK_KEY_TYPE kt;
-    CK_BBOOL yes = CK_TRUE;
-    CK_OBJECT_HANDLE hc = 0, hk = 0;
+    CK_BBOOL yes = CK_TRUE, no = CK_FALSE;
+    CK_OBJECT_HANDLE hc = 0, hk = 0, hp = 0;
     unsigned char id[EVP_MAX_MD_SIZE], *val = NULL, *subj = NULL, *iss = NULL, *ser = NULL, *u = NULL, *keep[8] = { 0 };
     unsigned int idn = 0;
     int vn, sn, in, srn, j;
     char label[256] = "p12";
     CK_ULONG nk = 0;
-    CK_ATTRIBUTE kk[20];
+    CK_ATTRIBUTE kk[20], pp[10];
     CK_RV rv = CKR_FUNCTION_FAILED;
     if (!buf || !len) return CKR_ARGUMENTS_BAD;
     if (!P11) return CKR_GENERAL_ERROR;
@@ -456,6 +456,11 @@ SOLRODOR_EXPORT CK_RV SOLRODOR_LoadP12(CK_SESSION_HANDLE s, CK_BYTE_PTR buf, CK_
             { CKA_CLASS, &kc, sizeof kc }, { CKA_KEY_TYPE, &kt, sizeof kt }, { CKA_TOKEN, &yes, sizeof yes },
             { CKA_PRIVATE, &yes, sizeof yes }, { CKA_SIGN, &yes, sizeof yes }, { CKA_DECRYPT, &yes, sizeof yes },
             { CKA_SENSITIVE, &yes, sizeof yes }, { CKA_ID, id, idn }, { CKA_LABEL, label, strlen(label) } };
+        CK_ATTRIBUTE pubt[] = { /* the public key; pp[8], pp[9]: RSA modulus + exponent, EC params + point */
+            { CKA_CLASS, &pc, sizeof pc }, { CKA_KEY_TYPE, &kt, sizeof kt }, { CKA_TOKEN, &yes, sizeof yes },
+            { CKA_PRIVATE, &no, sizeof no }, { CKA_VERIFY, &yes, sizeof yes }, { CKA_ENCRYPT, &yes, sizeof yes },
+            { CKA_ID, id, idn }, { CKA_LABEL, label, strlen(label) } };
+        memcpy(pp, pubt, sizeof pubt);
         memcpy(kk, k, sizeof k);
         nk = sizeof k / sizeof k[0];
         if (EVP_PKEY_get_base_id(pk) == EVP_PKEY_RSA) {
@@ -468,6 +473,7 @@ SOLRODOR_EXPORT CK_RV SOLRODOR_LoadP12(CK_SESSION_HANDLE s, CK_BYTE_PTR buf, CK_
             add_bn(kk, &nk, CKA_PRIME_2, q1, 0, &keep[4]); add_bn(kk, &nk, CKA_EXPONENT_1, dp, 0, &keep[5]);
             add_bn(kk, &nk, CKA_EXPONENT_2, dq, 0, &keep[6]); add_bn(kk, &nk, CKA_COEFFICIENT, qi, 0, &keep[7]);
             if (nk != sizeof k / sizeof k[0] + 8) goto end;
+            pp[8] = kk[9]; pp[9] = kk[10];
         } else if (EVP_PKEY_get_base_id(pk) == EVP_PKEY_EC) {
             const EC_KEY *ec = EVP_PKEY_get0_EC_KEY(pk);
             const EC_GROUP *gr = ec ? EC_KEY_get0_group(ec) : NULL;
@@ -477,9 +483,20 @@ SOLRODOR_EXPORT CK_RV SOLRODOR_LoadP12(CK_SESSION_HANDLE s, CK_BYTE_PTR buf, CK_
             kk[nk].type = CKA_EC_PARAMS; kk[nk].pValue = keep[0]; kk[nk++].ulValueLen = (CK_ULONG)pn;
             add_bn(kk, &nk, CKA_VALUE, EC_KEY_get0_private_key(ec), (EC_GROUP_get_degree(gr) + 7) / 8, &keep[1]);
             if (nk != sizeof k / sizeof k[0] + 2) goto end;
+            { /* CKA_EC_POINT: the uncompressed point as a DER OCTET STRING */
+                unsigned char *pt = NULL;
+                int ptn = i2o_ECPublicKey(ec, &pt);
+                ASN1_OCTET_STRING *os = ptn > 0 ? ASN1_OCTET_STRING_new() : NULL;
+                int on = os && ASN1_OCTET_STRING_set(os, pt, ptn) ? i2d_ASN1_OCTET_STRING(os, &keep[2]) : -1;
+                ASN1_OCTET_STRING_free(os); OPENSSL_free(pt);
+                if (on <= 0) goto end;
+                pp[8] = kk[9];
+                pp[9].type = CKA_EC_POINT; pp[9].pValue = keep[2]; pp[9].ulValueLen = (CK_ULONG)on;
+            }
         } else { rv = CKR_KEY_TYPE_INCONSISTENT; goto end; }
         if ((rv = P11->C_CreateObject(s, t, sizeof t / sizeof t[0], &hc)) != CKR_OK) goto end;
-        if ((rv = P11->C_CreateObject(s, kk, nk, &hk)) != CKR_OK) P11->C_DestroyObject(s, hc);
+        if ((rv = P11->C_CreateObject(s, kk, nk, &hk)) != CKR_OK) { P11->C_DestroyObject(s, hc); goto end; }
+        if ((rv = P11->C_CreateObject(s, pp, 10, &hp)) != CKR_OK) { P11->C_DestroyObject(s, hk); P11->C_DestroyObject(s, hc); }
     }
 end:
     for (; nk > 9; nk--) OPENSSL_cleanse(kk[nk - 1].pValue, kk[nk - 1].ulValueLen); /* key material */
