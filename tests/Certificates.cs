@@ -24,6 +24,11 @@ namespace Security.Tests
             return g.GenerateKeyPair();
         }
 
+        public static RsaKeyParameters RsaPublic(Net.Sf.Pkcs11.KeyPair pair)
+        {
+            return new RsaKeyParameters(false, new BigInteger(1, ((Net.Sf.Pkcs11.Objects.RSAPublicKey)pair.PublicKey).Modulus.Value), BigInteger.ValueOf(65537));
+        }
+
         /// A CRL of the test CA that revokes the given serial numbers.
         public static byte[] Crl(params BigInteger[] revoked)
         {

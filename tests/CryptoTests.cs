@@ -26,16 +26,12 @@ namespace Security.Tests
     {
         static readonly byte[] Document = Encoding.ASCII.GetBytes("document");
 
-        static RsaKeyParameters RsaPublic(KeyPair pair)
-        {
-            return new RsaKeyParameters(false, new BigInteger(1, ((RSAPublicKey)pair.PublicKey).Modulus.Value), BigInteger.ValueOf(65537));
-        }
 
         /// A token with an RSA key pair and its certificate.
         static Token WithCertificate(out X509Certificate certificate)
         {
             var token = TestToken.LoggedIn();
-            certificate = Certificates.Issue(RsaPublic(token.GenerateKeyPair(new Mechanism(CKM.RSA_PKCS_KEY_PAIR_GEN), 1024)),
+            certificate = Certificates.Issue(Certificates.RsaPublic(token.GenerateKeyPair(new Mechanism(CKM.RSA_PKCS_KEY_PAIR_GEN), 1024)),
                 "signer", DateTime.UtcNow.AddDays(100));
             var file = Path.GetTempFileName();
             File.WriteAllBytes(file, certificate.GetEncoded());
@@ -60,7 +56,7 @@ namespace Security.Tests
             var eku = new CertificateExtension(X509Extensions.ExtendedKeyUsage, new ExtendedKeyUsage(KeyPurposeID.IdKPClientAuth), false);
             var request = new Pkcs10CertificationRequest(token.CreateCertificateRequest(dn, new KeyUsage(KeyUsage.DigitalSignature | KeyUsage.KeyEncipherment),
                 pair, new[] { eku }, new[] { PkcsObjectIdentifiers.Pkcs9AtChallengePassword.Id, "secret" }, false));
-            Assert.True(request.Verify(RsaPublic(pair)));
+            Assert.True(request.Verify(Certificates.RsaPublic(pair)));
             var info = request.GetCertificationRequestInfo();
             var subject = info.Subject;
             Assert.Equal("000000000123", subject.GetValueList(DistinguishedName.InnOid).Cast<string>().Single());

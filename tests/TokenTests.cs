@@ -163,7 +163,7 @@ namespace Security.Tests
         {
             var token = TestToken.LoggedIn();
             var pair = token.GenerateKeyPair(new Mechanism(CKM.RSA_PKCS_KEY_PAIR_GEN), 1024);
-            var publicKey = RsaPublic(pair);
+            var publicKey = Certificates.RsaPublic(pair);
             Assert.Equal(1024, publicKey.Modulus.BitLength);
             var hash = DigestUtilities.CalculateDigest("SHA-256", new byte[] { 1, 2, 3 });
             var verifier = new Pkcs1Encoding(new RsaEngine());
@@ -198,7 +198,7 @@ namespace Security.Tests
                 SecObjectIdentifiers.SecP256r1);
             var file = Path.GetTempFileName();
 
-            File.WriteAllBytes(file, Certificates.Issue(RsaPublic(rsa), "rsa", DateTime.UtcNow.AddDays(5)).GetEncoded());
+            File.WriteAllBytes(file, Certificates.Issue(Certificates.RsaPublic(rsa), "rsa", DateTime.UtcNow.AddDays(5)).GetEncoded());
             token.ImportCertificate(file, false);
             Assert.Equal(rsa.PrivateKey.Id.Value, token.CertificateObjects.Last().Id.Value);
 
@@ -231,7 +231,7 @@ namespace Security.Tests
             var first = token.GenerateKeyPair(new Mechanism(CKM.RSA_PKCS_KEY_PAIR_GEN), 1024);
             var second = token.GenerateKeyPair(new Mechanism(CKM.EC_KEY_PAIR_GEN), 256);
             var file = Path.GetTempFileName();
-            File.WriteAllBytes(file, Certificates.Issue(RsaPublic(first), "rsa", DateTime.UtcNow.AddDays(5)).GetEncoded());
+            File.WriteAllBytes(file, Certificates.Issue(Certificates.RsaPublic(first), "rsa", DateTime.UtcNow.AddDays(5)).GetEncoded());
             token.ImportCertificate(file, false);
             var third = token.GenerateKeyPair(new Mechanism(CKM.RSA_PKCS_KEY_PAIR_GEN), 1024);
 
@@ -254,10 +254,6 @@ namespace Security.Tests
             return data;
         }
 
-        static RsaKeyParameters RsaPublic(KeyPair pair)
-        {
-            return new RsaKeyParameters(false, new BigInteger(1, ((RSAPublicKey)pair.PublicKey).Modulus.Value), BigInteger.ValueOf(65537));
-        }
 
         /// A GOST R 34.10-2012 (256) public key: x and y little-endian in an OCTET STRING.
         static SubjectPublicKeyInfo GostPublicKeyInfo()
