@@ -63,6 +63,8 @@ namespace Security.Tests
             Assert.Equal("00000000456", subject.GetValueList(DistinguishedName.SnilsOid).Cast<string>().Single());
             Assert.Equal("0000000000789", subject.GetValueList(DistinguishedName.OgrnOid).Cast<string>().Single());
             Assert.Equal("Иван", subject.GetValueList(X509Name.CN).Cast<string>().Single());
+            // e-mail as IA5String (tag 0x16), as a CA wants it
+            Assert.Contains("1610" + Encoding.ASCII.GetBytes("ivan@example.org").ToHexString(), subject.GetEncoded().ToHexString());
             var attributes = info.Attributes.ToArray().Select(AttributePkcs.GetInstance).ToList();
             Assert.Contains(attributes, a => a.AttrType.Equals(PkcsObjectIdentifiers.Pkcs9AtChallengePassword));
             var extensions = X509Extensions.GetInstance(attributes.Single(a => a.AttrType.Equals(PkcsObjectIdentifiers.Pkcs9AtExtensionRequest)).AttrValues[0]);

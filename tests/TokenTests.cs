@@ -185,6 +185,11 @@ namespace Security.Tests
             Assert.IsType<GostEcDsaPrivateKey>(pair.PrivateKey);
             Assert.Equal("BA7816BF8F01CFEA414140DE5DAE2223B00361A396177A9CB410FF61F20015AD",
                 token.GetHash(Encoding.ASCII.GetBytes("abc"), new Mechanism(CKM.SHA256)).ToHexString());
+            token.Close();
+            var other = new Token(token.Slot);
+            other.Login(TestToken.UserPin.GetSecureString());
+            other.RefreshKeysAndCertificates();
+            Assert.Equal(2, other.KeyObjects.Count(k => k.Id.Value.SequenceEqual(pair.PublicKey.Id.Value)));
         }
 
         [Fact]
@@ -197,16 +202,19 @@ namespace Security.Tests
             var ecPublic = new ECPublicKeyParameters("EC", curve.Curve.DecodePoint(((GostEcDsaPublicKey)ec.PublicKey).ValueBytes),
                 SecObjectIdentifiers.SecP256r1);
             var file = Path.GetTempFileName();
+            token.Close();
+            token = new Token(token.Slot);
+            token.Login(TestToken.UserPin.GetSecureString());
 
-            File.WriteAllBytes(file, Certificates.Issue(Certificates.RsaPublic(rsa), "rsa", DateTime.UtcNow.AddDays(5)).GetEncoded());
-            token.ImportCertificate(file, false);
-            Assert.Equal(rsa.PrivateKey.Id.Value, token.CertificateObjects.Last().Id.Value);
-
-            token.RefreshKeysAndCertificates();
             File.WriteAllBytes(file, Certificates.Issue(ecPublic, "ec", DateTime.UtcNow.AddDays(100)).GetEncoded());
             token.ImportCertificate(file, false);
             Assert.Equal(ec.PublicKey.Id.Value, token.CertificateObjects.Last().Id.Value);
             Assert.Equal(ec.PublicKey.Label.StringValue, token.CertificateObjects.Last().Label.StringValue);
+            Assert.NotEmpty(token.Pkcs7Sign(new byte[] { 1 }, token.CertificateObjects.Last(), 0));
+
+            File.WriteAllBytes(file, Certificates.Issue(Certificates.RsaPublic(rsa), "rsa", DateTime.UtcNow.AddDays(5)).GetEncoded());
+            token.ImportCertificate(file, false);
+            Assert.Equal(rsa.PrivateKey.Id.Value, token.CertificateObjects.Last().Id.Value);
 
             var gost = GostPublicKeyInfo();
             var gostCert = Certificates.Issue(gost, "gost", DateTime.UtcNow.AddDays(100));
@@ -235,7 +243,12 @@ namespace Security.Tests
             token.ImportCertificate(file, false);
             var third = token.GenerateKeyPair(new Mechanism(CKM.RSA_PKCS_KEY_PAIR_GEN), 1024);
 
+            var certificate = token.CertificateObjects.Single();
+            token.RenameContainer(first, certificate, "first");
             token.RenameContainer(third, null, "renamed");
+            token.RefreshKeysAndCertificates();
+            Assert.Equal(certificate.HObj, token.CertificateObjects.Single(c => c.Label.StringValue == "first").HObj);
+            Assert.Equal(certificate.Value.Value, token.CertificateObjects.Single().Value.Value);
             token.DeleteKeyPair(second);
             token.DeleteContainer(first, token.CertificateObjects.Single());
             token.RefreshKeysAndCertificates();

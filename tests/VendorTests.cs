@@ -111,6 +111,7 @@ namespace Security.Tests
             Assert.Contains(keyUsageSoon.GetEncoded(), expiring);
 
             Assert.Equal(CKR.PIN_INCORRECT, Assert.Throws<TokenException>(() => token.SolrodorCspFormat("0000".GetSecureString())).ErrorCode);
+            Assert.True(token.IsUserPinEntered);
             token.RefreshCryptoProContainerNames();
             Assert.Equal(3, token.CryptoProContainerNames.Count);
             token.SolrodorCspFormat(Pin.GetSecureString());

@@ -42,7 +42,7 @@ static void soft_load(void)
     OWN(C_CreateObject); OWN(C_GenerateKeyPair); OWN(C_InitToken);
     OWN(C_Login); OWN(C_SetPIN); OWN(C_InitPIN); OWN(C_Finalize);
     OWN(C_OpenSession); OWN(C_CloseSession); OWN(C_CloseAllSessions);
-    OWN(C_GetAttributeValue); OWN(C_SetAttributeValue); OWN(C_DestroyObject);
+    OWN(C_GetAttributeValue); OWN(C_SetAttributeValue); OWN(C_DestroyObject); OWN(C_FindObjects);
 #undef OWN
     soft_ptr = &soft_list;
 }
@@ -180,8 +180,10 @@ static void reset_state(const char *dir, const unsigned char prof[PROFILE_LEN], 
     pthread_mutex_unlock(&state_lock);
 }
 
-/* C_Login with the token's try counts. */
-static CK_RV counted_login(CK_SESSION_HANDLE h, CK_USER_TYPE ut, CK_UTF8CHAR_PTR pin, CK_ULONG len, const char *dir)
+/* C_Login with the token's try counts; with check != 0 the PIN is only checked (C_SetPIN to itself, on a
+   read-write session), and the login state stays as it is. */
+static CK_RV counted_login(CK_SESSION_HANDLE h, CK_USER_TYPE ut, CK_UTF8CHAR_PTR pin, CK_ULONG len, const char *dir,
+                           int check)
 {
     SOFT(f);
     if (ut != CKU_SO && ut != CKU_USER) return f->C_Login(h, ut, pin, len);
@@ -193,7 +195,7 @@ static CK_RV counted_login(CK_SESSION_HANDLE h, CK_USER_TYPE ut, CK_UTF8CHAR_PTR
     if (t[i] && !t[i + 1]) {
         rv = CKR_PIN_LOCKED;
     } else {
-        rv = f->C_Login(h, ut, pin, len);
+        rv = check ? f->C_SetPIN(h, pin, len, pin, len) : f->C_Login(h, ut, pin, len);
         if (t[i] && (rv == CKR_PIN_INCORRECT || (rv == CKR_OK && t[i + 1] != t[i]))) {
             t[i + 1] = rv == CKR_OK ? t[i] : t[i + 1] - 1;
             write_file(dir, "tries", t, 4, "wb");
@@ -213,7 +215,7 @@ static CK_RV counted_login(CK_SESSION_HANDLE h, CK_USER_TYPE ut, CK_UTF8CHAR_PTR
 typedef struct { CK_SLOT_ID slot; CK_SESSION_HANDLE keeper; CK_ULONG open; } slot_sessions;
 static slot_sessions slots[MAX_SLOTS];
 static int nslots;
-/* Data objects made anew for a new CKA_VALUE: the caller's old handle -> the current one. */
+/* Objects made anew for a new value or label: the caller's old handle -> the current one. */
 static struct { CK_OBJECT_HANDLE from, to; } *alias;
 static size_t nalias, calias;
 static pthread_mutex_t sess_lock = PTHREAD_MUTEX_INITIALIZER;
@@ -401,43 +403,44 @@ CK_RV C_DestroyObject(CK_SESSION_HANDLE h, CK_OBJECT_HANDLE o)
     return f->C_DestroyObject(h, current(o));
 }
 
-/* The token rewrites a data object's CKA_VALUE; SoftHSM2 holds it read-only. So the other attributes
-   of the template are written first, then the object is made anew with the new value and the old
-   one destroyed; the caller's handle stays an alias of the new object. */
-CK_RV C_SetAttributeValue(CK_SESSION_HANDLE h, CK_OBJECT_HANDLE o, CK_ATTRIBUTE_PTR tpl, CK_ULONG n)
+/* An object made anew is found under the handle that the caller had first, as the token keeps it. */
+CK_RV C_FindObjects(CK_SESSION_HANDLE h, CK_OBJECT_HANDLE_PTR objs, CK_ULONG max, CK_ULONG_PTR count)
 {
-    static const CK_ATTRIBUTE_TYPE copied[] = { CKA_CLASS, CKA_TOKEN, CKA_PRIVATE, CKA_MODIFIABLE, CKA_LABEL,
-                                                CKA_APPLICATION, CKA_OBJECT_ID };
     SOFT(f);
-    CK_OBJECT_CLASS cls;
-    CK_BBOOL mod = CK_TRUE;
-    CK_ATTRIBUTE c[2] = { { CKA_CLASS, &cls, sizeof cls }, { CKA_MODIFIABLE, &mod, sizeof mod } };
-    CK_ATTRIBUTE t[8], *v = NULL, *rest;
-    CK_ULONG i, k = 0, total = 0;
+    CK_RV rv = f->C_FindObjects(h, objs, max, count);
+    pthread_mutex_lock(&sess_lock);
+    for (CK_ULONG i = 0; rv == CKR_OK && i < *count; i++)
+        for (size_t j = 0; j < nalias; j++)
+            if (alias[j].to == objs[i]) { objs[i] = alias[j].from; break; }
+    pthread_mutex_unlock(&sess_lock);
+    return rv;
+}
+
+/* Makes object o anew from those of its attributes in list that it has, with r in place of its own;
+   o is destroyed and the caller's handle stays an alias of the new object. */
+static CK_RV remake(CK_SESSION_HANDLE h, CK_OBJECT_HANDLE o, const CK_ATTRIBUTE_TYPE *list, CK_ULONG n,
+                    const CK_ATTRIBUTE *r)
+{
+    SOFT(f);
+    CK_ATTRIBUTE t[24];
+    CK_ULONG i, k, total = 0;
     CK_OBJECT_HANDLE nh;
     unsigned char *buf;
     CK_RV rv;
-    o = current(o);
-    for (i = 0; tpl && i < n; i++)
-        if (tpl[i].type == CKA_VALUE) v = &tpl[i];
-    if (!v || f->C_GetAttributeValue(h, o, c, 2) != CKR_OK || cls != CKO_DATA)
-        return f->C_SetAttributeValue(h, o, tpl, n);
-    if (!mod) return CKR_ATTRIBUTE_READ_ONLY;
-    if (!(rest = malloc(n * sizeof *rest))) return CKR_HOST_MEMORY;
-    for (i = 0; i < n; i++)
-        if (tpl[i].type != CKA_VALUE) rest[k++] = tpl[i];
-    rv = k ? f->C_SetAttributeValue(h, o, rest, k) : CKR_OK;
-    free(rest);
-    if (rv != CKR_OK) return rv;
-    for (i = 0; i < 7; i++) { t[i].type = copied[i]; t[i].pValue = NULL; t[i].ulValueLen = 0; }
-    if ((rv = f->C_GetAttributeValue(h, o, t, 7)) != CKR_OK) return rv;
-    for (i = 0; i < 7; i++) total += t[i].ulValueLen;
+    for (i = 0; i < n; i++) { t[i].type = list[i]; t[i].pValue = NULL; t[i].ulValueLen = 0; }
+    rv = f->C_GetAttributeValue(h, o, t, n);
+    if (rv != CKR_OK && rv != CKR_ATTRIBUTE_TYPE_INVALID) return rv;
+    for (i = 0; i < n; i++) {
+        if (t[i].ulValueLen == CK_UNAVAILABLE_INFORMATION || t[i].type == r->type) t[i].ulValueLen = 0;
+        total += t[i].ulValueLen;
+    }
     if (!(buf = malloc(total + 1))) return CKR_HOST_MEMORY;
-    for (i = 0, total = 0; i < 7; i++) { t[i].pValue = buf + total; total += t[i].ulValueLen; }
-    if ((rv = f->C_GetAttributeValue(h, o, t, 7)) == CKR_OK) {
-        for (i = k = 0; i < 7; i++)
-            if (t[i].ulValueLen) t[k++] = t[i]; /* no empty label, application, object id */
-        t[k++] = *v;
+    for (i = 0, total = 0; i < n; i++) { t[i].pValue = t[i].ulValueLen ? buf + total : NULL; total += t[i].ulValueLen; }
+    rv = f->C_GetAttributeValue(h, o, t, n);
+    if (rv == CKR_OK || rv == CKR_ATTRIBUTE_TYPE_INVALID) {
+        for (i = k = 0; i < n; i++)
+            if (t[i].pValue) t[k++] = t[i]; /* none empty: no empty label, application, object id, dates */
+        t[k++] = *r;
         if ((rv = f->C_CreateObject(h, t, k, &nh)) == CKR_OK) {
             if ((rv = f->C_DestroyObject(h, o)) == CKR_OK) add_alias(o, nh);
             else f->C_DestroyObject(h, nh);
@@ -445,6 +448,40 @@ CK_RV C_SetAttributeValue(CK_SESSION_HANDLE h, CK_OBJECT_HANDLE o, CK_ATTRIBUTE_
     }
     free(buf);
     return rv;
+}
+
+/* The token rewrites a data object's CKA_VALUE and a certificate's CKA_LABEL even when the certificate
+   is not modifiable; SoftHSM2 holds both read-only. So the other attributes of the template are
+   written first, then the object is made anew with the new value or label. */
+CK_RV C_SetAttributeValue(CK_SESSION_HANDLE h, CK_OBJECT_HANDLE o, CK_ATTRIBUTE_PTR tpl, CK_ULONG n)
+{
+    static const CK_ATTRIBUTE_TYPE data[] = { CKA_CLASS, CKA_TOKEN, CKA_PRIVATE, CKA_MODIFIABLE, CKA_LABEL,
+                                              CKA_APPLICATION, CKA_OBJECT_ID };
+    static const CK_ATTRIBUTE_TYPE cert[] = { CKA_CLASS, CKA_TOKEN, CKA_PRIVATE, CKA_MODIFIABLE, CKA_LABEL,
+        CKA_CERTIFICATE_TYPE, CKA_TRUSTED, CKA_CERTIFICATE_CATEGORY, CKA_START_DATE, CKA_END_DATE, CKA_SUBJECT,
+        CKA_ID, CKA_ISSUER, CKA_SERIAL_NUMBER, CKA_VALUE, CKA_URL, CKA_HASH_OF_SUBJECT_PUBLIC_KEY,
+        CKA_HASH_OF_ISSUER_PUBLIC_KEY, CKA_JAVA_MIDP_SECURITY_DOMAIN };
+    SOFT(f);
+    CK_OBJECT_CLASS cls;
+    CK_BBOOL mod = CK_TRUE;
+    CK_ATTRIBUTE c[2] = { { CKA_CLASS, &cls, sizeof cls }, { CKA_MODIFIABLE, &mod, sizeof mod } };
+    CK_ATTRIBUTE *v = NULL, *rest;
+    CK_ULONG i, k = 0;
+    CK_RV rv;
+    o = current(o);
+    for (i = 0; tpl && i < n; i++)
+        if (tpl[i].type == CKA_VALUE) v = &tpl[i];
+    if (f->C_GetAttributeValue(h, o, c, 2) != CKR_OK) return f->C_SetAttributeValue(h, o, tpl, n);
+    if (cls == CKO_CERTIFICATE && !mod && tpl && n == 1 && tpl[0].type == CKA_LABEL)
+        return remake(h, o, cert, sizeof cert / sizeof cert[0], tpl);
+    if (!v || cls != CKO_DATA) return f->C_SetAttributeValue(h, o, tpl, n);
+    if (!mod) return CKR_ATTRIBUTE_READ_ONLY;
+    if (!(rest = malloc(n * sizeof *rest))) return CKR_HOST_MEMORY;
+    for (i = 0; i < n; i++)
+        if (tpl[i].type != CKA_VALUE) rest[k++] = tpl[i];
+    rv = k ? f->C_SetAttributeValue(h, o, rest, k) : CKR_OK;
+    free(rest);
+    return rv != CKR_OK ? rv : remake(h, o, data, sizeof data / sizeof data[0], v);
 }
 
 CK_RV C_InitToken(CK_SLOT_ID slot, CK_UTF8CHAR_PTR pin, CK_ULONG len, CK_UTF8CHAR_PTR label)
@@ -457,7 +494,7 @@ CK_RV C_Login(CK_SESSION_HANDLE h, CK_USER_TYPE ut, CK_UTF8CHAR_PTR pin, CK_ULON
     SOFT(f);
     char dir[PLEN];
     if (session_dir(h, dir) != CKR_OK) return f->C_Login(h, ut, pin, len);
-    CK_RV rv = counted_login(h, ut, pin, len, dir);
+    CK_RV rv = counted_login(h, ut, pin, len, dir, 0);
     if (rv == CKR_OK && (ut == CKU_USER || ut == CKU_SO))
         record(dir, ut == CKU_SO ? EV_SO_LOGIN : EV_USER_LOGIN);
     return rv;
@@ -567,21 +604,17 @@ SOLRODOR_EXPORT CK_RV SOLRODOR_CspFormat(CK_SLOT_ID slot, CK_BYTE_PTR pin, CK_UL
     SOFT(f);
     char dir[PLEN], cp[PLEN];
     CK_SESSION_HANDLE h;
-    int was = 0;
+    CK_SESSION_INFO si;
     CK_RV rv = slot_dir(slot, dir);
     if (rv != CKR_OK) return rv;
-    if ((rv = f->C_OpenSession(slot, CKF_SERIAL_SESSION, NULL, NULL, &h)) != CKR_OK) return rv;
-    rv = counted_login(h, CKU_USER, pin, len, dir);
-    if (rv == CKR_USER_ALREADY_LOGGED_IN) {
-        was = 1;
-        f->C_Logout(h);
-        rv = counted_login(h, CKU_USER, pin, len, dir);
-    }
+    if ((rv = f->C_OpenSession(slot, CKF_SERIAL_SESSION | CKF_RW_SESSION, NULL, NULL, &h)) != CKR_OK) return rv;
+    if ((rv = f->C_GetSessionInfo(h, &si)) == CKR_OK)
+        rv = si.state == CKS_RW_SO_FUNCTIONS ? CKR_USER_ANOTHER_ALREADY_LOGGED_IN
+                                             : counted_login(h, CKU_USER, pin, len, dir, 1);
     if (rv == CKR_OK) {
         snprintf(cp, sizeof cp, "%s/cryptopro", dir);
         clear_dir(cp);
         record(dir, EV_CSP_FORMAT | SRC_CSP);
-        if (!was) f->C_Logout(h);
     }
     f->C_CloseSession(h);
     return rv;

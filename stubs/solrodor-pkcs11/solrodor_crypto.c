@@ -359,9 +359,11 @@ SOLRODOR_EXPORT CK_RV SOLRODOR_CreateCSR(CK_SESSION_HANDLE s, CK_OBJECT_HANDLE h
     if (!(key = wrap(pub, &k)) || !(req = X509_REQ_new()) || !X509_REQ_set_version(req, 0) ||
         !X509_REQ_set_pubkey(req, key)) goto end;
     rv = CKR_ARGUMENTS_BAD;
-    for (i = 0; i + 1 < dnCount; i += 2) { /* subject, in the given order, values as UTF8String */
+    for (i = 0; i + 1 < dnCount; i += 2) { /* subject, in the given order, each in its attribute's string type
+                                               (OpenSSL's table has no OGRNIP) */
         ASN1_OBJECT *o = dn[i] && dn[i + 1] ? OBJ_txt2obj(dn[i], 0) : NULL;
-        int ok = o && X509_NAME_add_entry_by_OBJ(X509_REQ_get_subject_name(req), o, V_ASN1_UTF8STRING,
+        int ok = o && X509_NAME_add_entry_by_OBJ(X509_REQ_get_subject_name(req), o,
+                                                 OBJ_obj2nid(o) == NID_OGRNIP ? V_ASN1_NUMERICSTRING : MBSTRING_UTF8,
                                                  (const unsigned char *)dn[i + 1], -1, -1, 0);
         ASN1_OBJECT_free(o);
         if (!ok) goto end;

@@ -808,6 +808,8 @@ namespace Net.Sf.Pkcs11
             pub.Id.Value = System.Text.Encoding.UTF8.GetBytes(pub.Label.StringValue);
             prv.Label.Value = guid.ToString().ToLower().ToCharArray();
             prv.Id.Value = System.Text.Encoding.UTF8.GetBytes(prv.Label.StringValue);
+            pub.Token.Value = true;
+            prv.Token.Value = true;
             var keyPair = GenerateKeyPair(mech, pub, prv);
             KeyObjects.Add(keyPair.PublicKey);
             KeyObjects.Add(keyPair.PrivateKey);
@@ -895,6 +897,7 @@ namespace Net.Sf.Pkcs11
                 {
                     var ecPubKey = pk as ECPublicKeyParameters;
                     Key[] matchedKeys = null;
+                    RefreshKeyObjects();
                     if (locPublicX != null && locPublicX.Length != 0)
                     {
                         int xFieldSize, yFieldSize;
