@@ -416,7 +416,7 @@ CK_RV C_FindObjects(CK_SESSION_HANDLE h, CK_OBJECT_HANDLE_PTR objs, CK_ULONG max
     return rv;
 }
 
-/* Makes object o anew from those of its attributes in list that it has, with r in place of its own;
+/* Makes object o anew from its attributes in list, with r in place of its own;
    o is destroyed and the caller's handle stays an alias of the new object. */
 static CK_RV remake(CK_SESSION_HANDLE h, CK_OBJECT_HANDLE o, const CK_ATTRIBUTE_TYPE *list, CK_ULONG n,
                     const CK_ATTRIBUTE *r)
@@ -428,16 +428,14 @@ static CK_RV remake(CK_SESSION_HANDLE h, CK_OBJECT_HANDLE o, const CK_ATTRIBUTE_
     unsigned char *buf;
     CK_RV rv;
     for (i = 0; i < n; i++) { t[i].type = list[i]; t[i].pValue = NULL; t[i].ulValueLen = 0; }
-    rv = f->C_GetAttributeValue(h, o, t, n);
-    if (rv != CKR_OK && rv != CKR_ATTRIBUTE_TYPE_INVALID) return rv;
+    if ((rv = f->C_GetAttributeValue(h, o, t, n)) != CKR_OK) return rv;
     for (i = 0; i < n; i++) {
-        if (t[i].ulValueLen == CK_UNAVAILABLE_INFORMATION || t[i].type == r->type) t[i].ulValueLen = 0;
+        if (t[i].type == r->type) t[i].ulValueLen = 0;
         total += t[i].ulValueLen;
     }
     if (!(buf = malloc(total + 1))) return CKR_HOST_MEMORY;
     for (i = 0, total = 0; i < n; i++) { t[i].pValue = t[i].ulValueLen ? buf + total : NULL; total += t[i].ulValueLen; }
-    rv = f->C_GetAttributeValue(h, o, t, n);
-    if (rv == CKR_OK || rv == CKR_ATTRIBUTE_TYPE_INVALID) {
+    if ((rv = f->C_GetAttributeValue(h, o, t, n)) == CKR_OK) {
         for (i = k = 0; i < n; i++)
             if (t[i].pValue) t[k++] = t[i]; /* none empty: no empty label, application, object id, dates */
         t[k++] = *r;
