@@ -124,6 +124,7 @@ namespace Security.Tests
             copy.Decode(info.Encode());
             Assert.Equal(info.ToString(), copy.ToString());
             Assert.Equal(new IntPtr(0x5678), copy.FinishCbParameter);
+            Assert.Contains("FinishCb= ", new FastSignInfoAttribute().ToString());
         }
 
         [Fact]

@@ -50,7 +50,9 @@ namespace Security.Tests
         [Fact]
         public void EmptyFieldsSkipped()
         {
-            var dn = new DistinguishedName { Inn = "", Email = "", City = "Moscow", CommonName = "" };
+            var dn = new DistinguishedName { Inn = "", Snils = "1", Email = "", City = "Moscow", CommonName = "" };
+            dn.Snils = null;
+            dn.InnOrg = null;
             Assert.Equal(new[] { "2.5.4.7", "Moscow" }, dn.ToArray());
         }
 

@@ -15,6 +15,7 @@ namespace Security.Tests
             Assert.Equal(new byte[] { 0x02 }, t.Children[1].Tag);
             Assert.Equal(new byte[] { 0x05 }, t.Children[1].Value);
             Assert.Null(t.Children[0].Children);
+            Assert.Empty(Tlv.Parse(new byte[] { 0x30, 0x00 }).Single().Children);
         }
 
         [Fact]

@@ -60,6 +60,9 @@ namespace Security.Tests
             Assert.Equal(CKR.PIN_INCORRECT, Assert.Throws<TokenException>(() => token.LoginAsSo("000000".GetSecureString())).ErrorCode);
             token.LoginAsSo(TestToken.SoPin.GetSecureString());
             Assert.True(token.IsUserPinEntered);
+            // Dispose closes the session, so the SO is no longer logged in
+            token.Dispose();
+            new Token(token.Slot).Login(TestToken.UserPin.GetSecureString());
         }
 
         [Fact]

@@ -143,7 +143,7 @@ namespace Net.Sf
       {
         // A value that is too long is dropped without an error, and the previous Inn stays in
         // place.
-        if (value.Length > INN_LENGTH)
+        if (value != null && value.Length > INN_LENGTH)
         {
           return;
         }
@@ -167,7 +167,7 @@ namespace Net.Sf
       {
         // Unlike the other identifiers, InnOrg is never padded: a nine- or eleven-character value
         // is ignored and the old value is kept.
-        if (value.Length != INN_ORG_LENGTH)
+        if (value == null || value.Length != INN_ORG_LENGTH)
         {
           return;
         }
@@ -187,7 +187,7 @@ namespace Net.Sf
       get { return snils; }
       set
       {
-        if (value.Length > SNILS_LENGTH)
+        if (value != null && value.Length > SNILS_LENGTH)
         {
           return;
         }
@@ -208,7 +208,7 @@ namespace Net.Sf
       get { return ogrn; }
       set
       {
-        if (value.Length > OGRN_LENGTH)
+        if (value != null && value.Length > OGRN_LENGTH)
         {
           return;
         }
@@ -229,7 +229,7 @@ namespace Net.Sf
       get { return ogrnIp; }
       set
       {
-        if (value.Length > OGRNIP_LENGTH)
+        if (value != null && value.Length > OGRNIP_LENGTH)
         {
           return;
         }

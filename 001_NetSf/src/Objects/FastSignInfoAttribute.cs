@@ -195,8 +195,8 @@ namespace Net.Sf.Objects
     /// <returns>Текстовое представление экземпляра объекта.</returns>
     public override String ToString()
     {
-      // Prints the names of the methods behind both callbacks and both parameters in hexadecimal.
-      return String.Format("[FastSignInfoAttribute InitCb={0} InitCbParameter=0x{1} FinishCb={2} FinishCbParameter=0x{3}]", _initCb.Method.Name, _initCbParameter.ToString("X"), _finishCb.Method.Name, _finishCbParameter.ToString("X"));
+      // Prints the names of the methods behind both callbacks (empty when unset) and both parameters in hexadecimal.
+      return String.Format("[FastSignInfoAttribute InitCb={0} InitCbParameter=0x{1} FinishCb={2} FinishCbParameter=0x{3}]", _initCb?.Method.Name, _initCbParameter.ToString("X"), _finishCb?.Method.Name, _finishCbParameter.ToString("X"));
     }
     #endregion
 

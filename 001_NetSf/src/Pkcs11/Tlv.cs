@@ -21,7 +21,7 @@ namespace Net.Sf.Pkcs11
     {
       var i = 0;
       var tlvs = new List<Tlv>();
-      do
+      while (i < rawData.Length)
       {
         var tlv = new Tlv();
 
@@ -88,7 +88,7 @@ namespace Net.Sf.Pkcs11
         }
 
         tlvs.Add(tlv);
-      } while (i < rawData.Length);
+      }
 
       return tlvs.ToArray();
     }

@@ -66,6 +66,9 @@ namespace Net.Sf.Pkcs11
                 o.Dispose();
             foreach (var o in CertificateObjects)
                 o.Dispose();
+            if (session != null)
+                session.Dispose();
+            session = null;
             disposed = true;
         }
 
@@ -601,7 +604,8 @@ namespace Net.Sf.Pkcs11
                 }
             }
 
-            attributes.AddRange(additionalAttributes);
+            if (additionalAttributes != null)
+                attributes.AddRange(additionalAttributes);
 
             var request = session.CreateCertificateRequest(keyPair.PublicKey, keyPair.PrivateKey, dn.ToArray(),
                 attributes.ToArray(), extensions.ToArray());
