@@ -66,9 +66,7 @@ namespace Net.Sf.Pkcs11
                 o.Dispose();
             foreach (var o in CertificateObjects)
                 o.Dispose();
-            if (session != null)
-                session.Dispose();
-            session = null;
+            Close();
             disposed = true;
         }
 
