@@ -27,7 +27,7 @@ namespace Net.Sf.Pkcs11
 
         var tag = rawData[i];
 
-        var isConainer = (tag & 0x20) == 0x20;
+        var isContainer = (tag & 0x20) == 0x20;
 
         var tagLen = 1;
         // When the low five bits are all set, following bytes with the high bit set continue the
@@ -82,7 +82,7 @@ namespace Net.Sf.Pkcs11
         i += (int)tlv.Length;
         // Bit 0x20 of the first tag byte marks a constructed tag whose value is itself parsed as
         // TLV data.
-        if (isConainer)
+        if (isContainer)
         {
           tlv.Children = Parse(tlv.Value);
         }

@@ -263,8 +263,8 @@ namespace Net.Sf.Pkcs11
 
         public byte[] GetCryptoProCertificate(string containerName)
         {
-            var intArr = System.Text.Encoding.GetEncoding(1251).GetBytes(containerName);
-            return Module.P11Module.SolrodorGetCryptoProCertificate(slot_.SlotId, intArr);
+            var containerNameBytes = System.Text.Encoding.GetEncoding(1251).GetBytes(containerName);
+            return Module.P11Module.SolrodorGetCryptoProCertificate(slot_.SlotId, containerNameBytes);
         }
 
         /// Set PIN. Always log in.
@@ -851,20 +851,20 @@ namespace Net.Sf.Pkcs11
                 throw new Exception("Incorrect certificate file");
             uint hObj;
             X509PublicKeyCertificate obj;
-            using (var cert0 = new X509PublicKeyCertificate())
+            using (var certificateTemplate = new X509PublicKeyCertificate())
             {
-                cert0.Token.Value = true;
-                cert0.Private.Value = false;
-                cert0.Modifiable.Value = false;
-                cert0.SerialNumber.Value = cert.SerialNumber.ToByteArray();
-                cert0.Subject.Value = cert.SubjectDN.GetEncoded();
-                cert0.Value.Value = cert.GetEncoded();
-                cert0.Label.Value = Guid.NewGuid().ToString().ToCharArray();
-                cert0.Issuer.Value = cert.IssuerDN.GetEncoded();
+                certificateTemplate.Token.Value = true;
+                certificateTemplate.Private.Value = false;
+                certificateTemplate.Modifiable.Value = false;
+                certificateTemplate.SerialNumber.Value = cert.SerialNumber.ToByteArray();
+                certificateTemplate.Subject.Value = cert.SubjectDN.GetEncoded();
+                certificateTemplate.Value.Value = cert.GetEncoded();
+                certificateTemplate.Label.Value = Guid.NewGuid().ToString().ToCharArray();
+                certificateTemplate.Issuer.Value = cert.IssuerDN.GetEncoded();
                 if (isTrusted)
                 {
-                    cert0.Trusted.Value = true;
-                    cert0.CertificateCategory.Value = 0;
+                    certificateTemplate.Trusted.Value = true;
+                    certificateTemplate.CertificateCategory.Value = 0;
                 }
                 var algName = cert.CertificateStructure.SubjectPublicKeyInfo.AlgorithmID.ObjectID;
                 AsymmetricKeyParameter pk;
@@ -893,7 +893,7 @@ namespace Net.Sf.Pkcs11
                     var modulus = rsaPubKey.Modulus.ToByteArrayUnsigned();
                     RefreshKeyObjects();
                     var matchedKeys = KeyObjects.Where(k => k is RSAPublicKey && ((RSAPublicKey)k).Modulus.Value.SequenceEqual(modulus)).ToArray();
-                    cert0.Id.Value = matchedKeys.Length == 0 ? System.Text.Encoding.UTF8.GetBytes(cert.SerialNumber.ToString()) : matchedKeys[0].Id.Value;
+                    certificateTemplate.Id.Value = matchedKeys.Length == 0 ? System.Text.Encoding.UTF8.GetBytes(cert.SerialNumber.ToString()) : matchedKeys[0].Id.Value;
                 }
                 else if (pk is ECPublicKeyParameters)
                 {
@@ -920,12 +920,12 @@ namespace Net.Sf.Pkcs11
                         }
                         locPublicX = Utils.AddLeadingZeroes(locPublicX, xFieldSize);
                         locPublicY = Utils.AddLeadingZeroes(locPublicY, yFieldSize);
-                        matchedKeys = getMatchedGostsKeys(keyType, locPublicX, locPublicY);
+                        matchedKeys = getMatchedGostKeys(keyType, locPublicX, locPublicY);
                         if (matchedKeys.Length == 0)
                         {
                             Array.Reverse(locPublicX);
                             Array.Reverse(locPublicY);
-                            matchedKeys = getMatchedGostsKeys(keyType, locPublicX, locPublicY);
+                            matchedKeys = getMatchedGostKeys(keyType, locPublicX, locPublicY);
                         }
                     }
                     else
@@ -940,11 +940,11 @@ namespace Net.Sf.Pkcs11
 
                     if (matchedKeys != null && matchedKeys.Length > 0 && matchedKeys[0].Id.Value != null)
                     {
-                        cert0.Id.Value = matchedKeys [0].Id.Value;
-                        cert0.Label.Value = matchedKeys [0].Label.Value;
+                        certificateTemplate.Id.Value = matchedKeys [0].Id.Value;
+                        certificateTemplate.Label.Value = matchedKeys [0].Label.Value;
                     }
                     else
-                        cert0.Id.Value = System.Text.Encoding.UTF8.GetBytes(cert.SerialNumber.ToString());
+                        certificateTemplate.Id.Value = System.Text.Encoding.UTF8.GetBytes(cert.SerialNumber.ToString());
                 }
                 else
                 {
@@ -952,8 +952,8 @@ namespace Net.Sf.Pkcs11
                 }
 
                 hObj = Module.P11Module.CreateObject(session.HSession,
-                                                     P11Object.GetAssignedAttributes(cert0));
-                GC.KeepAlive(cert0);
+                                                     P11Object.GetAssignedAttributes(certificateTemplate));
+                GC.KeepAlive(certificateTemplate);
             }
             var creator = new P11ObjectCreator<X509PublicKeyCertificate>(session, hObj);
             obj = creator.Create();
@@ -970,10 +970,10 @@ namespace Net.Sf.Pkcs11
         /// <returns>Возвращает ECPublicKeyParameters, из которого можно вытащить информацию о public key.</returns>
         ECPublicKeyParameters GetGostR3410x2012_PublicKey(SubjectPublicKeyInfo keyInfo, int privKeyLengthBits, out byte[] x, out byte[] y)
         {
-            Asn1OctetString res1;
+            Asn1OctetString publicKeyOctets;
             try
             {
-                res1 = (Asn1OctetString)keyInfo.ParsePublicKey();
+                publicKeyOctets = (Asn1OctetString)keyInfo.ParsePublicKey();
             }
                 
             catch (IOException)
@@ -982,27 +982,27 @@ namespace Net.Sf.Pkcs11
             }
 
             var keyLengthBytes = privKeyLengthBits / 8;
-            var res1_1 = res1.GetOctets();
+            var publicKeyBytes = publicKeyOctets.GetOctets();
             x= new byte[keyLengthBytes];
             y = new byte[keyLengthBytes];
-            System.Buffer.BlockCopy(res1_1,0,x,0,x.Length);
-            System.Buffer.BlockCopy(res1_1,x.Length, y, 0, y.Length);
+            System.Buffer.BlockCopy(publicKeyBytes,0,x,0,x.Length);
+            System.Buffer.BlockCopy(publicKeyBytes,x.Length, y, 0, y.Length);
 
-            var res2 = Gost3410PublicKeyAlgParameters.GetInstance(keyInfo.AlgorithmID.Parameters);
+            var publicKeyParameters = Gost3410PublicKeyAlgParameters.GetInstance(keyInfo.AlgorithmID.Parameters);
             
-            var paramSet = res2.PublicKeyParamSet;
+            var paramSet = publicKeyParameters.PublicKeyParamSet;
             var ecP = ECGost3410NamedCurves.GetByOidX9(paramSet);
             if (ecP == null)
                 return null;
 
-            var valtest = new BigInteger(1, x.Reverse().ToArray());
-            var valtest2 = new BigInteger(1, y.Reverse().ToArray());
-            var q = ecP.Curve.CreatePoint(valtest, valtest2);
+            var xCoordinate = new BigInteger(1, x.Reverse().ToArray());
+            var yCoordinate = new BigInteger(1, y.Reverse().ToArray());
+            var q = ecP.Curve.CreatePoint(xCoordinate, yCoordinate);
 
             return new ECPublicKeyParameters("ECGOST3410", q, paramSet);
         }
 
-        Key[] getMatchedGostsKeys (CKK keyType, byte[] x, byte[] y)
+        Key[] getMatchedGostKeys (CKK keyType, byte[] x, byte[] y)
         {
             var val = new byte[x.Length + y.Length];
             System.Buffer.BlockCopy(x, 0, val, 0, x.Length);
@@ -1114,7 +1114,7 @@ namespace Net.Sf.Pkcs11
                 if (pair.PrivateKey != null)
                 {
                     var pk = KeyObjects.Single(k => k.HObj == pair.PrivateKey.HObj);
-                    var t = pk.Label.Value;
+                    var oldLabel = pk.Label.Value;
                     pk.Label.Value = newLabel.ToCharArray();
                     try
                     {
@@ -1122,14 +1122,14 @@ namespace Net.Sf.Pkcs11
                     }
                     catch
                     {
-                        pk.Label.Value = t;
+                        pk.Label.Value = oldLabel;
                         throw;
                     }
                 }
                 if (pair.PublicKey != null)
                 {
                     var pk = KeyObjects.Single(k => k.HObj == pair.PublicKey.HObj);
-                    var t = pk.Label.Value;
+                    var oldLabel = pk.Label.Value;
                     pk.Label.Value = newLabel.ToCharArray();
                     try
                     {
@@ -1137,7 +1137,7 @@ namespace Net.Sf.Pkcs11
                     }
                     catch
                     {
-                        pk.Label.Value = t;
+                        pk.Label.Value = oldLabel;
                         throw;
                     }
                 }
@@ -1147,7 +1147,7 @@ namespace Net.Sf.Pkcs11
                 var cert =
                     CertificateObjects.Single(
                         c => c.HObj == certificate.HObj);
-                var t = cert.Label.Value;
+                var oldLabel = cert.Label.Value;
                 cert.Label.Value = newLabel.ToCharArray();
                 try
                 {
@@ -1155,7 +1155,7 @@ namespace Net.Sf.Pkcs11
                 }
                 catch
                 {
-                    cert.Label.Value = t;
+                    cert.Label.Value = oldLabel;
                     throw;
                 }
             }
@@ -1197,11 +1197,11 @@ namespace Net.Sf.Pkcs11
                 crls = new byte[files.Length][];
                 for (var i = 0; i < files.Length; i++)
                 {
-                    using(FileStream str = files[i].OpenRead())
+                    using(FileStream stream = files[i].OpenRead())
                     {
-                        crlLengths[i] = (uint)str.Length;
-                        crls[i] = new byte[str.Length];
-                        str.Read(crls[i], 0, (int)str.Length);
+                        crlLengths[i] = (uint)stream.Length;
+                        crls[i] = new byte[stream.Length];
+                        stream.Read(crls[i], 0, (int)stream.Length);
                     }
                 }
             }
@@ -1228,15 +1228,15 @@ namespace Net.Sf.Pkcs11
         {
             if (session == null)
                 session = OpenSession(false);
-            var h = Module.P11Module.GetHistory(session.HSession);
+            var rawHistory = Module.P11Module.GetHistory(session.HSession);
             List<HistoryEntry> result = null;
 
-            if (h != null)
+            if (rawHistory != null)
             {
-                result = new List<HistoryEntry>(h.Length / HistoryEntry.RawHistoryEntrySize);
-                for (int i = 0; i < h.Length; )
+                result = new List<HistoryEntry>(rawHistory.Length / HistoryEntry.RawHistoryEntrySize);
+                for (int i = 0; i < rawHistory.Length; )
                 {
-                    result.Add(new HistoryEntry(Utils.SubArray(h, i, (int)HistoryEntry.RawHistoryEntrySize)));
+                    result.Add(new HistoryEntry(Utils.SubArray(rawHistory, i, (int)HistoryEntry.RawHistoryEntrySize)));
                     i += HistoryEntry.RawHistoryEntrySize;
                 }
             }
