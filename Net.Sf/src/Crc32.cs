@@ -13,8 +13,8 @@ namespace Net.Sf
       var crc = 0xffffffff;
       for (int i = 0; i < bytes.Length; ++i)
       {
-        byte index = (byte)(((crc) & 0xff) ^ bytes[i]);
-        crc = (uint)((crc >> 8) ^ table[index]);
+        byte index = (byte)((crc & 0xff) ^ bytes[i]);
+        crc = (crc >> 8) ^ table[index];
       }
       // The register starts at all ones and is inverted at the end; ComputeChecksumBytes returns
       // this value in BitConverter's machine byte order.
@@ -40,7 +40,7 @@ namespace Net.Sf
         {
           if ((temp & 1) == 1)
           {
-            temp = (uint)((temp >> 1) ^ CRC32_POLYNOMIAL);
+            temp = (temp >> 1) ^ CRC32_POLYNOMIAL;
           }
           else
           {

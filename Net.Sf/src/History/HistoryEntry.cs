@@ -37,7 +37,7 @@ namespace Net.Sf.History
     private void create(byte[] raw)
     {
       // Only the first five bytes are decoded, yet any array shorter than six bytes is rejected.
-      if (raw.Length < 6)
+      if (raw.Length < RawHistoryEntrySize)
       {
         throw new ArgumentException("History data is too short", "raw");
       }

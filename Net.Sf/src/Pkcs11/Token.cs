@@ -439,7 +439,7 @@ namespace Net.Sf.Pkcs11
                 CertificateObjects.Remove((X509PublicKeyCertificate) obj);
         }
 
-        public void SaveObject (Net.Sf.Pkcs11.Objects.P11Object obj)
+        public void SaveObject (P11Object obj)
         {
             session.SaveObjectAttributes (obj);
         }
@@ -465,8 +465,8 @@ namespace Net.Sf.Pkcs11
         {
             DataObjects.Clear();
             DataObjects.AddRange(
-                GetObjects(new Net.Sf.Pkcs11.Objects.ObjectClassAttribute(CKO.DATA))
-                    .Cast<Net.Sf.Pkcs11.Objects.Data>());
+                GetObjects(new ObjectClassAttribute(CKO.DATA))
+                    .Cast<Data>());
             extractPinPolicyObject();
             NeedRefreshData = false;
         }
@@ -483,20 +483,20 @@ namespace Net.Sf.Pkcs11
         {
             KeyObjects.Clear();
             KeyObjects.AddRange(
-                GetObjects(new Net.Sf.Pkcs11.Objects.ObjectClassAttribute(CKO.SECRET_KEY)).Cast<Net.Sf.Pkcs11.Objects.Key>());
+                GetObjects(new ObjectClassAttribute(CKO.SECRET_KEY)).Cast<Key>());
             KeyObjects.AddRange(
-                GetObjects(new Net.Sf.Pkcs11.Objects.ObjectClassAttribute(CKO.PUBLIC_KEY)).Cast<Net.Sf.Pkcs11.Objects.Key>());
+                GetObjects(new ObjectClassAttribute(CKO.PUBLIC_KEY)).Cast<Key>());
             KeyObjects.AddRange(
-                GetObjects(new Net.Sf.Pkcs11.Objects.ObjectClassAttribute(CKO.PRIVATE_KEY))
-                    .Cast<Net.Sf.Pkcs11.Objects.Key>());
+                GetObjects(new ObjectClassAttribute(CKO.PRIVATE_KEY))
+                    .Cast<Key>());
         }
 
         public void RefreshCertificateObjects()
         {
             CertificateObjects.Clear();
             CertificateObjects.AddRange(
-                GetObjects(new Net.Sf.Pkcs11.Objects.ObjectClassAttribute(CKO.CERTIFICATE))
-                    .Cast<Net.Sf.Pkcs11.Objects.X509PublicKeyCertificate>());
+                GetObjects(new ObjectClassAttribute(CKO.CERTIFICATE))
+                    .Cast<X509PublicKeyCertificate>());
         }
 
         public void RefreshCryptoProContainerNames()
@@ -624,18 +624,18 @@ namespace Net.Sf.Pkcs11
         }
 
         /// Sign given data 
-        public byte[] SignHash(byte[] hash, Net.Sf.Pkcs11.Objects.PrivateKey privateKey)
+        public byte[] SignHash(byte[] hash, PrivateKey privateKey)
         {
             if (session == null)
                 return null;
 
             var isGost = privateKey is GostPrivateKey;
             
-            session.SignInit(new Net.Sf.Pkcs11.Objects.Mechanism(isGost ? (CKM)CryptoProMechanisms.CKM_GOSTR3410 : CKM.RSA_PKCS), privateKey);
+            session.SignInit(new Mechanism(isGost ? (CKM)CryptoProMechanisms.CKM_GOSTR3410 : CKM.RSA_PKCS), privateKey);
             return session.Sign(hash);
         }
 
-        public byte[] GetHash (byte[] data, Net.Sf.Pkcs11.Objects.Mechanism mech)
+        public byte[] GetHash (byte[] data, Mechanism mech)
         {
             if (session == null)
                 return null;
@@ -643,25 +643,25 @@ namespace Net.Sf.Pkcs11
             return session.Digest (data);
         }
 
-        public void StoreKey(Net.Sf.Pkcs11.Objects.Mechanism mech, byte[] key, byte[] gostParams = null, bool extractable = false, bool modifiable = false)
+        public void StoreKey(Mechanism mech, byte[] key, byte[] gostParams = null, bool extractable = false, bool modifiable = false)
         {
             SecretKey sk;
             switch (mech.Ckm)
             {
                 case CKM.DES_KEY_GEN:
-                    sk = new Net.Sf.Pkcs11.Objects.DesSecretKey();
+                    sk = new DesSecretKey();
                     break;
                 case CKM.DES2_KEY_GEN:
-                    sk = new Net.Sf.Pkcs11.Objects.Des2SecretKey();
+                    sk = new Des2SecretKey();
                     break;
                 case CKM.DES3_KEY_GEN:
-                    sk = new Net.Sf.Pkcs11.Objects.Des3SecretKey();
+                    sk = new Des3SecretKey();
                     break;
                 case CKM.AES_KEY_GEN:
-                    sk = new Net.Sf.Pkcs11.Objects.AesSecretKey();
+                    sk = new AesSecretKey();
                     break;
                 case CKM.GOST28147_KEY_GEN:
-                    sk = new Net.Sf.Pkcs11.Objects.GostSecretKey()
+                    sk = new GostSecretKey()
                     {
                         Params = { Value = gostParams ?? PKCS11Constants.Gost28147_89_CryptoPro_A_ParamSet}
                     };
@@ -683,7 +683,7 @@ namespace Net.Sf.Pkcs11
             sk.Derive.Value = true;
             sk.Label.Value = Guid.NewGuid().ToString().ToLower().ToCharArray();
             sk.Id.Value = System.Text.Encoding.UTF8.GetBytes(sk.Label.StringValue);
-            Net.Sf.Pkcs11.Objects.P11Object obj;
+            P11Object obj;
             try
             {
                 obj = session.StoreKey(sk);
@@ -692,10 +692,10 @@ namespace Net.Sf.Pkcs11
             {
                 sk.Dispose();
             }
-            KeyObjects.Add((Net.Sf.Pkcs11.Objects.Key)obj);
+            KeyObjects.Add((Key)obj);
         }
 
-        SecretKey GenerateKey(Net.Sf.Pkcs11.Objects.Mechanism mech, P11Object template)
+        SecretKey GenerateKey(Mechanism mech, P11Object template)
         {
             return session.GenerateKey(mech, template);
         }
@@ -706,30 +706,30 @@ namespace Net.Sf.Pkcs11
         /// should only be set to 128, 192 or 256.Any other value results to request the maximal
         /// value from <code>CKA_VALUE_LEN</code> attribute of key template being used.
         /// </remarks>
-        public SecretKey GenerateKey(Net.Sf.Pkcs11.Objects.Mechanism mech, uint? aesKeyLength, byte[] gostParams = null, bool extractable = false, bool modifiable = false)
+        public SecretKey GenerateKey(Mechanism mech, uint? aesKeyLength, byte[] gostParams = null, bool extractable = false, bool modifiable = false)
         {
             SecretKey sk;
             switch (mech.Ckm)
             {
-                case Net.Sf.Pkcs11.Wrapper.CKM.DES_KEY_GEN:
-                    sk = new Net.Sf.Pkcs11.Objects.DesSecretKey();
+                case CKM.DES_KEY_GEN:
+                    sk = new DesSecretKey();
                     break;
-                case Net.Sf.Pkcs11.Wrapper.CKM.DES2_KEY_GEN:
-                    sk = new Net.Sf.Pkcs11.Objects.Des2SecretKey();
+                case CKM.DES2_KEY_GEN:
+                    sk = new Des2SecretKey();
                     break;
-                case Net.Sf.Pkcs11.Wrapper.CKM.DES3_KEY_GEN:
-                    sk = new Net.Sf.Pkcs11.Objects.Des3SecretKey();
+                case CKM.DES3_KEY_GEN:
+                    sk = new Des3SecretKey();
                     break;
-                case Net.Sf.Pkcs11.Wrapper.CKM.AES_KEY_GEN:
+                case CKM.AES_KEY_GEN:
                 {
-                    sk = new Net.Sf.Pkcs11.Objects.AesSecretKey()
+                    sk = new AesSecretKey()
                         {
                             ValueLen = {Value = aesKeyLength ?? GetMechanismInfo(CKM.AES_KEY_GEN).MaxKeySize}
                         };
                     break;
                 }
-                case Net.Sf.Pkcs11.Wrapper.CKM.GOST28147_KEY_GEN:
-                    sk = new Net.Sf.Pkcs11.Objects.GostSecretKey()
+                case CKM.GOST28147_KEY_GEN:
+                    sk = new GostSecretKey()
                     {
                         Params = { Value = gostParams ?? PKCS11Constants.Gost28147_89_CryptoPro_A_ParamSet },
                         Wrap = { Value = true },
@@ -757,11 +757,11 @@ namespace Net.Sf.Pkcs11
             {
                 sk.Dispose();
             }
-            KeyObjects.Add((Net.Sf.Pkcs11.Objects.Key)obj);
-            return (Net.Sf.Pkcs11.Objects.SecretKey)obj;
+            KeyObjects.Add((Key)obj);
+            return (SecretKey)obj;
         }
 
-        public KeyPair GenerateKeyPair(Net.Sf.Pkcs11.Objects.Mechanism mech, uint keySize, byte[] gostParams = null)
+        public KeyPair GenerateKeyPair(Mechanism mech, uint keySize, byte[] gostParams = null)
         {
             Net.Sf.Pkcs11.Objects.PublicKey pub;
             PrivateKey prv;
@@ -788,7 +788,7 @@ namespace Net.Sf.Pkcs11
                     prv = new GostEcDsaPrivateKey();
                     break;
                 default:
-                    throw new System.NotSupportedException("Mechanism is not supported: " + mech.Ckm);
+                    throw new NotSupportedException("Mechanism is not supported: " + mech.Ckm);
             }
             
             switch (mech.Ckm)
@@ -818,26 +818,26 @@ namespace Net.Sf.Pkcs11
             return keyPair;
         }
 
-        KeyPair GenerateKeyPair(Net.Sf.Pkcs11.Objects.Mechanism mech, P11Object pubTemplate, P11Object privTemplate)
+        KeyPair GenerateKeyPair(Mechanism mech, P11Object pubTemplate, P11Object privTemplate)
         {
             return session.GenerateKeyPair(mech, pubTemplate, privTemplate);
         }
 
         /// Decrypt single block of data with RSA private key
-        public byte[] RsaDecrypt(Net.Sf.Pkcs11.Objects.RSAPrivateKey key, byte[] encrypted)
+        public byte[] RsaDecrypt(RSAPrivateKey key, byte[] encrypted)
         {
             return session.RsaDecrypt(key.HObj, encrypted);
         }
 
         /// Encrypt single block of data 
-        public byte[] Encrypt(Net.Sf.Pkcs11.Objects.Mechanism mech, Net.Sf.Pkcs11.Objects.SecretKey key, byte[] message)
+        public byte[] Encrypt(Mechanism mech, SecretKey key, byte[] message)
         {
             session.EncryptInit(mech, key);
             return session.Encrypt(message);
         }
 
         /// Decrypt single block of data
-        public byte[] Decrypt(Net.Sf.Pkcs11.Objects.Mechanism mech, Net.Sf.Pkcs11.Objects.SecretKey key, byte[] encrypted)
+        public byte[] Decrypt(Mechanism mech, SecretKey key, byte[] encrypted)
         {
             session.DecryptInit(mech, key);
             return session.Decrypt(encrypted);
@@ -985,8 +985,8 @@ namespace Net.Sf.Pkcs11
             var publicKeyBytes = publicKeyOctets.GetOctets();
             x= new byte[keyLengthBytes];
             y = new byte[keyLengthBytes];
-            System.Buffer.BlockCopy(publicKeyBytes,0,x,0,x.Length);
-            System.Buffer.BlockCopy(publicKeyBytes,x.Length, y, 0, y.Length);
+            Buffer.BlockCopy(publicKeyBytes,0,x,0,x.Length);
+            Buffer.BlockCopy(publicKeyBytes,x.Length, y, 0, y.Length);
 
             var publicKeyParameters = Gost3410PublicKeyAlgParameters.GetInstance(keyInfo.AlgorithmID.Parameters);
             
@@ -1005,8 +1005,8 @@ namespace Net.Sf.Pkcs11
         Key[] getMatchedGostKeys (CKK keyType, byte[] x, byte[] y)
         {
             var val = new byte[x.Length + y.Length];
-            System.Buffer.BlockCopy(x, 0, val, 0, x.Length);
-            System.Buffer.BlockCopy(y, 0, val, x.Length, y.Length);
+            Buffer.BlockCopy(x, 0, val, 0, x.Length);
+            Buffer.BlockCopy(y, 0, val, x.Length, y.Length);
             var matchedKeys = KeyObjects.Where(k => k is GostPublicKey
                                                     && k.KeyType.KeyType == keyType
                                                     && ((GostPublicKey)k).Value.Value.SequenceEqual(val)).ToArray();
@@ -1236,7 +1236,7 @@ namespace Net.Sf.Pkcs11
                 result = new List<HistoryEntry>(rawHistory.Length / HistoryEntry.RawHistoryEntrySize);
                 for (int i = 0; i < rawHistory.Length; )
                 {
-                    result.Add(new HistoryEntry(Utils.SubArray(rawHistory, i, (int)HistoryEntry.RawHistoryEntrySize)));
+                    result.Add(new HistoryEntry(Utils.SubArray(rawHistory, i, HistoryEntry.RawHistoryEntrySize)));
                     i += HistoryEntry.RawHistoryEntrySize;
                 }
             }
@@ -1261,7 +1261,7 @@ namespace Net.Sf.Pkcs11
 
         IEnumerable<P11Object> GetObjects(params P11Attribute[] objectClasses)
         {
-            var all = new List<Net.Sf.Pkcs11.Objects.P11Object>();
+            var all = new List<P11Object>();
             // workaround for hasp token: 
             // session is invalidated after first failed login,
             // we open another session here to check if we are
@@ -1288,7 +1288,7 @@ namespace Net.Sf.Pkcs11
                 }
             }
 
-            Net.Sf.Pkcs11.Objects.P11Object[] objs;
+            P11Object[] objs;
             do
             {
                 objs = session.FindObjects(1);
@@ -1395,7 +1395,7 @@ namespace Net.Sf.Pkcs11
             var e = cert.Extensions[X509Extensions.PrivateKeyUsagePeriod.Id];
             if (e == null)
                 return false;
-            var p = Org.BouncyCastle.Asn1.X509.PrivateKeyUsagePeriod.GetInstance(
+            var p = PrivateKeyUsagePeriod.GetInstance(
                 Asn1Object.FromByteArray(e.RawData));
             var privKeyExpired = p.NotAfter.ToDateTime() - DateTime.Today <= expirationThreshold;
             return privKeyExpired;
